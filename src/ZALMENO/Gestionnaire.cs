@@ -236,7 +236,7 @@ namespace ZALMENO
             request.Method = methode;
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             Task<WebResponse> reponse = request.GetResponseAsync();
-            if (await Task.WhenAny(reponse, Task.Delay(6000)) != reponse)
+            if (await Task.WhenAny(reponse, Task.Delay(Config.DelaiReseauMs)) != reponse)
             {
                 request.Abort();
                 throw new WebException(Localizer.Translate("Le serveur ne répond pas.", "The server does not answer.", "El servidor no responde."), WebExceptionStatus.Timeout);

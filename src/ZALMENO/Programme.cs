@@ -57,7 +57,7 @@ namespace ZALMENO
                 if (adresse.Length > 0)
                     return adresse;
             }
-            return "https://catalogue.example/partage/ZalbeLio/catalogue.json";
+            return Config.CatalogueUrl;
         }
     }
 }
