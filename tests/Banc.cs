@@ -56,6 +56,13 @@ namespace ZALMENO.Tests
             return mem.ToArray();
         }
 
+        /// <summary>Les champs "Nom=valeur" d'un raccourci écrit par le remplaçant de WScript.Shell.</summary>
+        public static Dictionary<string, string> Raccourci(string lnk)
+        {
+            return File.ReadAllLines(lnk).Select(l => l.Split(new[] { '=' }, 2))
+                .ToDictionary(c => c[0], c => c[1]);
+        }
+
         public static Dictionary<string, string> Etat()
         {
             return new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(Config.FichierEtat));

@@ -955,9 +955,8 @@ namespace ZALMENO
 
         private static object OuvrirRaccourci(string lnk)
         {
-            Type wsh = Type.GetTypeFromProgID("WScript.Shell");
-            object shell = Activator.CreateInstance(wsh);
-            return wsh.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+            object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+            return shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         }
 
         // Via WScript.Shell, par l'interface IDispatch, pour éviter toute
