@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace ZALMENO.Tests
@@ -121,6 +122,75 @@ namespace ZALMENO.Tests
             Assert.False(Directory.Exists(Path.Combine(Config.DossierPaquets, "Moteur")));
             Assert.Empty(g.Installes);
             Assert.Empty(Banc.Etat());
+        }
+
+        // La liste publiée à côté du zip, comme la fabrique le dépôt.
+        private void PublierListe(string zip, string[] cheminsEtContenus, long? taille = null)
+        {
+            string f = Path.Combine(depot.Dossier, zip);
+            var fichiers = new List<object>();
+            for (int i = 0; i < cheminsEtContenus.Length; i += 2)
+            {
+                byte[] octets = System.Text.Encoding.UTF8.GetBytes(cheminsEtContenus[i + 1]);
+                depot.Ecrire(zip + ".fichiers/" + cheminsEtContenus[i], octets);
+                fichiers.Add(new { c = cheminsEtContenus[i], t = octets.Length, h = Banc.Sha256(octets) });
+            }
+            long date = (long)(File.GetLastWriteTimeUtc(f) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            depot.Ecrire(zip + ".liste", System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(
+                new { zip_taille = taille ?? new FileInfo(f).Length, zip_date = date, fichiers })));
+        }
+
+        [Fact]
+        public async Task La_mise_a_jour_legere_ne_prend_que_les_fichiers_changes()
+        {
+            string grand = new string('x', 4000);
+            Publier("1", Banc.Zip("Jeu/jeu.exe", "exe", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie neuve"));
+            Gestionnaire g = await Charger();
+            await g.Installer(new[] { g.Catalogue["jeu"] });
+            File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
+
+            var v2 = new[] { "Jeu/jeu.exe", "exe 2", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie 2", "Jeu/sons/nouveau.wav", "son" };
+            Publier("2", Banc.Zip(v2));
+            PublierListe("jeu.zip", v2);
+            g = await Charger();
+            await g.Installer(new[] { g.Catalogue["jeu"] });
+
+            Assert.Equal(new[] { "GET /jeu.zip.fichiers/Jeu/jeu.exe", "GET /jeu.zip.fichiers/Jeu/sons/nouveau.wav" },
+                depot.RequetesDe("GET /jeu.zip.fichiers/"));
+            Assert.Equal(1, depot.Requetes.Count(r => r == "GET /jeu.zip"));
+            Assert.Equal("exe 2", Lire("jeu", "jeu.exe"));
+            Assert.Equal("son", Lire("jeu", "sons", "nouveau.wav"));
+            Assert.Equal("niveau 9", Lire("jeu", "partie.sav"));
+            Assert.Equal("2", Banc.Etat()["jeu"]);
+
+            // Une liste qui ne décrit pas le zip en ligne : le zip entier.
+            var v3 = new[] { "Jeu/jeu.exe", "exe 3", "Jeu/grand.dat", grand };
+            Publier("3", Banc.Zip(v3));
+            PublierListe("jeu.zip", v3, taille: 1);
+            g = await Charger();
+            await g.Installer(new[] { g.Catalogue["jeu"] });
+            Assert.Equal(2, depot.Requetes.Count(r => r == "GET /jeu.zip"));
+            Assert.Equal("exe 3", Lire("jeu", "jeu.exe"));
+            Assert.Equal("3", Banc.Etat()["jeu"]);
+        }
+
+        [Fact]
+        public async Task Un_paquet_qui_change_de_dossier_est_demenage_avec_ses_raccourcis()
+        {
+            depot.Ecrire("jeu.zip", Banc.Zip("jeu.exe", "exe"));
+            depot.Catalogue(new { Paquets = new[] { new { Id = "jeu", Version = "1", Url = "jeu.zip", Executable = "jeu.exe", Dossier = "ancien" } } });
+            Gestionnaire g = await Charger();
+            await g.Installer(new[] { g.Catalogue["jeu"] });
+
+            depot.Catalogue(new { Paquets = new[] { new { Id = "jeu", Version = "1", Url = "jeu.zip", Executable = "jeu.exe", Dossier = "Jeux/nouveau", AnciensDossiers = new[] { "ancien" } } } });
+            await Charger();
+
+            string nouveau = Path.Combine(Config.DossierPaquets, "Jeux", "nouveau");
+            Assert.False(Directory.Exists(Path.Combine(Config.DossierPaquets, "ancien")));
+            Assert.Equal("exe", File.ReadAllText(Path.Combine(nouveau, "jeu.exe")));
+            var raccourci = Banc.Raccourci(Menu("jeu"));
+            Assert.Equal(Path.Combine(nouveau, "jeu.exe"), raccourci["TargetPath"]);
+            Assert.Equal(nouveau, raccourci["WorkingDirectory"]);
         }
     }
 }

@@ -150,7 +150,7 @@ namespace ZALMENO
                 if (Directory.Exists(dossier)) continue;
                 foreach (string ancien in p.AnciensDossiers)
                 {
-                    string chemin = Path.Combine(Config.DossierPaquets, ancien.Replace('/', '\\'));
+                    string chemin = Path.Combine(Config.DossierPaquets, ancien.Replace('/', Path.DirectorySeparatorChar));
                     if (!Directory.Exists(chemin)) continue;
                     try
                     {
@@ -170,7 +170,7 @@ namespace ZALMENO
 
         private static void RedirigerRaccourcis(string ancien, string nouveau)
         {
-            string prefixe = ancien.TrimEnd('\\') + "\\";
+            string prefixe = ancien.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (string dir in new[] { Config.DossierBureau, Config.DossierMenu })
             {
                 if (!Directory.Exists(dir)) continue;
@@ -380,7 +380,7 @@ namespace ZALMENO
         // Le dossier d'un paquet : celui du catalogue, sinon son identifiant.
         public static string DossierDe(Paquet p)
         {
-            return Path.Combine(Config.DossierPaquets, string.IsNullOrEmpty(p.Dossier) ? p.Id : p.Dossier.Replace('/', '\\'));
+            return Path.Combine(Config.DossierPaquets, string.IsNullOrEmpty(p.Dossier) ? p.Id : p.Dossier.Replace('/', Path.DirectorySeparatorChar));
         }
 
         public bool EstAJour(Paquet p)
@@ -495,7 +495,7 @@ namespace ZALMENO
             {
                 string dossier = DossierDe(p);
                 string rel = p.RepriseBizHawk;
-                string fichiers = Path.Combine(Config.DossierPaquets, rel.Replace('/', '\\'));
+                string fichiers = Path.Combine(Config.DossierPaquets, rel.Replace('/', Path.DirectorySeparatorChar));
                 string exe = Path.Combine(dossier, p.Executable ?? "");
                 if (!Directory.Exists(fichiers)
                     || File.Exists(Path.Combine(dossier, MarqueReprise))
@@ -579,7 +579,7 @@ namespace ZALMENO
 
         private static void SupprimerRaccourcisVers(string dossier)
         {
-            string trailing = dossier.TrimEnd('\\') + "\\";
+            string trailing = dossier.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (string dir in new[] { Config.DossierBureau, Config.DossierMenu })
             {
                 if (!Directory.Exists(dir)) continue;
@@ -728,8 +728,8 @@ namespace ZALMENO
         // le dossier du paquet.
         private static string CheminDans(string dossier, string relatif)
         {
-            string baseComplete = Path.GetFullPath(dossier).TrimEnd('\\') + "\\";
-            string chemin = Path.GetFullPath(Path.Combine(baseComplete, relatif.Replace('/', '\\')));
+            string baseComplete = Path.GetFullPath(dossier).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string chemin = Path.GetFullPath(Path.Combine(baseComplete, relatif.Replace('/', Path.DirectorySeparatorChar)));
             if (!chemin.StartsWith(baseComplete, StringComparison.OrdinalIgnoreCase))
                 throw new IOException(Localizer.Translate("chemin hors du dossier du paquet : ", "path outside the package folder: ", "ruta fuera de la carpeta del paquete: ") + relatif);
             return chemin;

@@ -436,17 +436,17 @@ namespace ZALMENO
         private static string Chemin(string dossier, string nom)
         {
             // Leading separators are dropped so a name cannot become an absolute path.
-            string s = nom.Replace('/', '\\').TrimStart('\\');
+            string s = nom.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
             foreach (char c in Path.GetInvalidPathChars()) s = s.Replace(c, '_');
             string cible = Path.GetFullPath(Path.Combine(dossier, s));
-            string racine = cible.TrimEnd('\\');
+            string racine = cible.TrimEnd(Path.DirectorySeparatorChar);
             // A name that resolves to the target folder itself, such as "." or an empty name, maps
             // to the folder.
-            if (String.Equals(racine, dossier.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (String.Equals(racine, dossier.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 return dossier;
             // After full path resolution the result must stay below the target folder; names using
             // ".." to leave it are refused.
-            if (!cible.StartsWith(dossier.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!cible.StartsWith(dossier.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Nom de fichier refusé dans l'archive : " + nom);
             return cible;
         }
