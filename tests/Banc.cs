@@ -56,6 +56,17 @@ namespace ZALMENO.Tests
             return mem.ToArray();
         }
 
+        /// <summary>Le zip d'un jeu dont l'exécutable est le jeu de remplacement (stubs/jeu).</summary>
+        public static byte[] ZipJeu(string executable, params string[] cheminsEtContenus)
+        {
+            var mem = new MemoryStream();
+            byte[] zip0 = Zip(cheminsEtContenus);
+            mem.Write(zip0, 0, zip0.Length);
+            using (var zip = new ZipArchive(mem, ZipArchiveMode.Update, true))
+                zip.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jeu.exe"), executable);
+            return mem.ToArray();
+        }
+
         /// <summary>Les champs "Nom=valeur" d'un raccourci écrit par le remplaçant de WScript.Shell.</summary>
         public static Dictionary<string, string> Raccourci(string lnk)
         {
