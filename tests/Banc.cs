@@ -57,12 +57,10 @@ namespace ZALMENO.Tests
         }
 
         /// <summary>Le zip d'un jeu dont l'exécutable est le jeu de remplacement (stubs/jeu).</summary>
-        public static byte[] ZipJeu(string executable, params string[] cheminsEtContenus)
+        public static byte[] ZipJeu(string executable)
         {
             var mem = new MemoryStream();
-            byte[] zip0 = Zip(cheminsEtContenus);
-            mem.Write(zip0, 0, zip0.Length);
-            using (var zip = new ZipArchive(mem, ZipArchiveMode.Update, true))
+            using (var zip = new ZipArchive(mem, ZipArchiveMode.Create, true))
                 zip.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jeu.exe"), executable);
             return mem.ToArray();
         }

@@ -11,18 +11,10 @@ namespace ZALMENO.Tests
     public class InstallationTests : IDisposable
     {
         private readonly Depot depot = new Depot();
-        private readonly List<string> journal = new List<string>();
 
         public InstallationTests() { Banc.Vider(); }
 
         public void Dispose() { depot.Dispose(); }
-
-        private async Task<Gestionnaire> Charger()
-        {
-            Gestionnaire g = await depot.Charger();
-            g.Journal += journal.Add;
-            return g;
-        }
 
         private static string Menu(string nom) { return Path.Combine(Config.DossierMenu, nom + ".lnk"); }
 
@@ -53,7 +45,7 @@ namespace ZALMENO.Tests
         public async Task Installer_prend_la_dependance_d_abord_et_cree_les_raccourcis()
         {
             Publier("1", Banc.Zip("Jeu-1.0/jeu.exe", "exe", "Jeu-1.0/niveaux/n1.txt", "niveau 1"));
-            Gestionnaire g = await Charger();
+            Gestionnaire g = await depot.Charger();
             string bilan = await g.Installer(new[] { g.Catalogue["jeu"] });
 
             Assert.True(bilan.IndexOf("moteur") < bilan.IndexOf("Le Jeu"), bilan);
@@ -81,7 +73,7 @@ namespace ZALMENO.Tests
         public async Task Reinstaller_retelecharge_et_garde_les_fichiers_personnels()
         {
             Publier("1", Banc.Zip("jeu.exe", "exe", "partie.sav", "partie neuve"));
-            Gestionnaire g = await Charger();
+            Gestionnaire g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
             File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
             File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "jeu.exe"), "abîmé");
@@ -97,7 +89,7 @@ namespace ZALMENO.Tests
         public async Task Un_zip_abime_est_refuse_sans_rien_inscrire()
         {
             Publier("1", Banc.Zip("jeu.exe", "exe"), sha: new string('0', 64));
-            Gestionnaire g = await Charger();
+            Gestionnaire g = await depot.Charger();
             var e = await Assert.ThrowsAnyAsync<Exception>(() => g.Installer(new[] { g.Catalogue["jeu"] }));
             Assert.Equal(Localizer.Translate("Le fichier téléchargé pour ", "The file downloaded for ", "El archivo descargado para ") + "Le Jeu"
                 + Localizer.Translate(" est abîmé (empreinte SHA-256 différente). Réessayez plus tard.", " is damaged (different SHA-256 hash). Please try again later.", " está dañado (huella SHA-256 diferente). Inténtelo más tarde."), e.Message);
@@ -110,7 +102,7 @@ namespace ZALMENO.Tests
         public async Task Desinstaller_garde_les_fichiers_personnels_et_retire_la_dependance_inutile()
         {
             Publier("1", Banc.Zip("jeu.exe", "exe", "niveaux/n1.txt", "n1"));
-            Gestionnaire g = await Charger();
+            Gestionnaire g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
             File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
 
@@ -145,14 +137,14 @@ namespace ZALMENO.Tests
         {
             string grand = new string('x', 4000);
             Publier("1", Banc.Zip("Jeu/jeu.exe", "exe", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie neuve"));
-            Gestionnaire g = await Charger();
+            Gestionnaire g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
             File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
 
             var v2 = new[] { "Jeu/jeu.exe", "exe 2", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie 2", "Jeu/sons/nouveau.wav", "son" };
             Publier("2", Banc.Zip(v2));
             PublierListe("jeu.zip", v2);
-            g = await Charger();
+            g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
 
             Assert.Equal(new[] { "GET /jeu.zip.fichiers/Jeu/jeu.exe", "GET /jeu.zip.fichiers/Jeu/sons/nouveau.wav" },
@@ -167,7 +159,7 @@ namespace ZALMENO.Tests
             var v3 = new[] { "Jeu/jeu.exe", "exe 3", "Jeu/grand.dat", grand };
             Publier("3", Banc.Zip(v3));
             PublierListe("jeu.zip", v3, taille: 1);
-            g = await Charger();
+            g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
             Assert.Equal(2, depot.Requetes.Count(r => r == "GET /jeu.zip"));
             Assert.Equal("exe 3", Lire("jeu", "jeu.exe"));
@@ -179,11 +171,11 @@ namespace ZALMENO.Tests
         {
             depot.Ecrire("jeu.zip", Banc.Zip("jeu.exe", "exe"));
             depot.Catalogue(new { Paquets = new[] { new { Id = "jeu", Version = "1", Url = "jeu.zip", Executable = "jeu.exe", Dossier = "ancien" } } });
-            Gestionnaire g = await Charger();
+            Gestionnaire g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
 
             depot.Catalogue(new { Paquets = new[] { new { Id = "jeu", Version = "1", Url = "jeu.zip", Executable = "jeu.exe", Dossier = "Jeux/nouveau", AnciensDossiers = new[] { "ancien" } } } });
-            await Charger();
+            await depot.Charger();
 
             string nouveau = Path.Combine(Config.DossierPaquets, "Jeux", "nouveau");
             Assert.False(Directory.Exists(Path.Combine(Config.DossierPaquets, "ancien")));
