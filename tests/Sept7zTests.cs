@@ -15,6 +15,7 @@ namespace ZALMENO.Tests
         public void Dispose()
         {
             if (Directory.Exists(sortie)) Directory.Delete(sortie, true);
+            File.Delete(sortie + ".7z");
         }
 
         private int Extraire(string archive)
@@ -45,7 +46,7 @@ namespace ZALMENO.Tests
         {
             byte[] octets = File.ReadAllBytes(Path.Combine(Donnees, "copie.7z"));
             octets[40] ^= 0xFF;
-            string abimee = Path.Combine(Path.GetTempPath(), "zalbelio-abimee.7z");
+            string abimee = sortie + ".7z";
             File.WriteAllBytes(abimee, octets);
             Assert.Equal(1, Extraire(abimee));
             Assert.Contains("(CRC)", Erreur());
