@@ -69,13 +69,20 @@ namespace ZALMENO.Tests
             Assert.False(File.Exists(bureau));
         }
 
-        [Fact]
-        public async Task Reinstaller_retelecharge_et_garde_les_fichiers_personnels()
+        // Le jeu publié en version 1 et installé, puis une partie sauvegardée (fichier personnel).
+        private async Task<Gestionnaire> InstallerPuisJouer(byte[] zipJeu)
         {
-            Publier("1", Banc.Zip("jeu.exe", "exe", "partie.sav", "partie neuve"));
+            Publier("1", zipJeu);
             Gestionnaire g = await depot.Charger();
             await g.Installer(new[] { g.Catalogue["jeu"] });
             File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
+            return g;
+        }
+
+        [Fact]
+        public async Task Reinstaller_retelecharge_et_garde_les_fichiers_personnels()
+        {
+            Gestionnaire g = await InstallerPuisJouer(Banc.Zip("jeu.exe", "exe", "partie.sav", "partie neuve"));
             File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "jeu.exe"), "abîmé");
 
             await g.Installer(new[] { g.Catalogue["jeu"] }, reinstaller: true);
@@ -101,10 +108,7 @@ namespace ZALMENO.Tests
         [Fact]
         public async Task Desinstaller_garde_les_fichiers_personnels_et_retire_la_dependance_inutile()
         {
-            Publier("1", Banc.Zip("jeu.exe", "exe", "niveaux/n1.txt", "n1"));
-            Gestionnaire g = await depot.Charger();
-            await g.Installer(new[] { g.Catalogue["jeu"] });
-            File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
+            Gestionnaire g = await InstallerPuisJouer(Banc.Zip("jeu.exe", "exe", "niveaux/n1.txt", "n1"));
 
             g.Desinstaller(new[] { g.Catalogue["jeu"] });
 
@@ -136,10 +140,7 @@ namespace ZALMENO.Tests
         public async Task La_mise_a_jour_legere_ne_prend_que_les_fichiers_changes()
         {
             string grand = new string('x', 4000);
-            Publier("1", Banc.Zip("Jeu/jeu.exe", "exe", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie neuve"));
-            Gestionnaire g = await depot.Charger();
-            await g.Installer(new[] { g.Catalogue["jeu"] });
-            File.WriteAllText(Path.Combine(Config.DossierPaquets, "jeu", "partie.sav"), "niveau 9");
+            Gestionnaire g = await InstallerPuisJouer(Banc.Zip("Jeu/jeu.exe", "exe", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie neuve"));
 
             var v2 = new[] { "Jeu/jeu.exe", "exe 2", "Jeu/grand.dat", grand, "Jeu/partie.sav", "partie 2", "Jeu/sons/nouveau.wav", "son" };
             Publier("2", Banc.Zip(v2));
