@@ -82,7 +82,8 @@ namespace ZALMENO.Tests
         public async Task BizHawk_reste_tant_qu_un_jeu_n_est_pas_repris_ou_qu_un_paquet_en_depend()
         {
             Directory.CreateDirectory(Path.Combine(Dossier("BizHawk"), "games", "orphelin"));
-            Gestionnaire g = await PreparerBizHawk(new { Id = "vieux", Nom = "Vieux jeu", Version = "1", Url = "jeu.zip", Dependances = new[] { "bizhawk" } },
+            // Le catalogue peut écrire la dépendance avec d'autres majuscules.
+            Gestionnaire g = await PreparerBizHawk(new { Id = "vieux", Nom = "Vieux jeu", Version = "1", Url = "jeu.zip", Dependances = new[] { "BizHawk" } },
                 "{\"bizhawk\":\"ancienne\",\"vieux\":\"1\"}");
 
             await g.ReprendreBizHawk(new StringBuilder());

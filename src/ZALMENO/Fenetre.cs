@@ -124,9 +124,10 @@ namespace ZALMENO
             }
             catch (Exception e)
             {
-                // On failure only the partial .new file is removed. If the first move already
-                // happened, the launcher stays under its .old name.
+                // On failure the partial .new file is removed. If the first move already
+                // happened, the launcher takes its name back from .old, so the next start finds it.
                 if (File.Exists(nouveau)) File.Delete(nouveau);
+                if (!File.Exists(lanceurActuel) && File.Exists(vieux)) File.Move(vieux, lanceurActuel);
                 Ecrire(Localizer.Translate("Erreur : ", "Error: ", "Error: ") + e.Message);
                 Annoncer(Localizer.Translate("La mise à jour de ZalbeLio a échoué. Vous pouvez continuer avec la version actuelle.\n\n", "The ZalbeLio update failed. You can go on with the current version.\n\n", "La actualización de ZalbeLio ha fallado. Puede seguir con la versión actual.\n\n") + e.Message, MessageBoxIcon.Error);
                 barre.Value = 0; Occupe(false);
@@ -254,7 +255,7 @@ namespace ZALMENO
             // message from its beginning.
             boite.Shown += (s, e) => { zone.Focus(); zone.Select(0, 0); };
             if (icone == MessageBoxIcon.Error) System.Media.SystemSounds.Hand.Play(); else System.Media.SystemSounds.Asterisk.Play();
-            boite.ShowDialog(this);
+            using (boite) boite.ShowDialog(this);
         }
 
         /// <summary>Remplit la liste depuis le catalogue chargé par le gestionnaire.</summary>
@@ -564,7 +565,7 @@ namespace ZALMENO
             boite.AcceptButton = ok; boite.CancelButton = annuler;
             // Focus starts on the checked choice of the first group, not on the explanatory label.
             boite.Shown += (s, e) => { foreach (var b in boutons[0]) if (b.Checked) b.Focus(); };
-            if (boite.ShowDialog(this) != DialogResult.OK) return;
+            if (boite.ShowDialog(this) != DialogResult.OK) { boite.Dispose(); return; }
             int[] choix = new int[reglages.Length];
             var resume = new List<string>();
             for (int i = 0; i < reglages.Length; i++)
@@ -573,6 +574,7 @@ namespace ZALMENO
                 choix[i] = Math.Max(0, Array.FindIndex(boutons[i], b => b.Checked));
                 resume.Add(reglages[i].Titre + Localizer.Translate(" : ", ": ", ": ") + reglages[i].Noms[choix[i]]);
             }
+            boite.Dispose();
             try
             {
                 EcrireReglagesSon(reglages, choix);

@@ -535,7 +535,7 @@ namespace ZALMENO
             foreach (string id in Installes.Keys.ToList())
             {
                 Paquet p;
-                if (Catalogue.TryGetValue(id, out p) && p.Dependances.Contains("bizhawk"))
+                if (Catalogue.TryGetValue(id, out p) && p.Dependances.Contains("bizhawk", StringComparer.OrdinalIgnoreCase))
                     garder.Add(p.NomAffiche);
             }
             if (garder.Count > 0)
@@ -914,7 +914,7 @@ namespace ZALMENO
             string dossier = DossierDe(p);
             // Une extension NVDA sans exécutable dans son dossier n'a rien à
             // lancer : elle tourne déjà dans NVDA.
-            if (!string.IsNullOrEmpty(p.ExtensionNvda) && !File.Exists(Path.Combine(dossier, p.Executable)))
+            if (!string.IsNullOrEmpty(p.ExtensionNvda) && !File.Exists(Path.Combine(dossier, p.Executable ?? "")))
                 throw new Exception(p.NomAffiche + Localizer.Translate(" est déjà installé et à jour dans NVDA.", " is already installed and up to date in NVDA.", " ya está instalado y actualizado en NVDA."));
             var psi = new ProcessStartInfo(Path.Combine(dossier, p.Executable)) { WorkingDirectory = dossier };
             // Un script se lance sans fenêtre de console.
