@@ -381,8 +381,8 @@ namespace ZALMENO
             int n = l.Compte();
             List<Entree> entrees = new List<Entree>();
             for (int i = 0; i < n; i++) entrees.Add(new Entree());
-            bool[] vides = new bool[n];
-            bool[] empties = null;
+            bool[] sansFlux = new bool[n];
+            bool[] fichiersVides = null;
             while (true)
             {
                 int prop = l.Octet();
@@ -393,16 +393,16 @@ namespace ZALMENO
                 int fin = l.Position + (int)taille;
                 switch (prop)
                 {
-                    case 0x0E:                                         // fichiers vides
-                        vides = l.Bits(n);
+                    case 0x0E:                                         // sans flux : dossiers et fichiers vides
+                        sansFlux = l.Bits(n);
                         break;
-                    case 0x0F:                                         // dossiers
+                    case 0x0F:                                         // fichiers vides
                     {
                         int nv = 0;
-                        // The folder flags cover only entries marked as having no stream, so their
-                        // count comes from the 0x0E vector.
-                        foreach (bool v in vides) if (v) nv++;
-                        empties = l.Bits(nv);
+                        // The empty file flags cover only entries marked as having no stream, so
+                        // their count comes from the 0x0E vector.
+                        foreach (bool v in sansFlux) if (v) nv++;
+                        fichiersVides = l.Bits(nv);
                         break;
                     }
                     case 0x11:                                         // noms
@@ -423,10 +423,10 @@ namespace ZALMENO
             int j = 0;
             for (int i = 0; i < n; i++)
             {
-                entrees[i].SansFlux = vides[i];
-                if (vides[i])
+                entrees[i].SansFlux = sansFlux[i];
+                if (sansFlux[i])
                 {
-                    entrees[i].Vide = empties != null && empties[j];
+                    entrees[i].Vide = fichiersVides != null && fichiersVides[j];
                     j++;
                 }
             }
@@ -635,7 +635,7 @@ namespace ZALMENO
             public Fenetre(uint dico, Stream sortie, long tailleOut)
             {
                 // la fenêtre ne dépasse pas ce qui reste à écrire
-                long n = Math.Max(4096, Math.Min((long)Math.Min(dico, tailleOut), 1L << 30));
+                long n = Math.Max(4096, Math.Min(Math.Min(dico, tailleOut), 1L << 30));
                 buf = new byte[n];
                 this.sortie = sortie;
             }
@@ -675,7 +675,7 @@ namespace ZALMENO
                 // currently held in the buffer (the whole buffer once it has wrapped) and no
                 // further than the bytes produced since the last reset, so a copy never reads
                 // stale or unwritten data.
-                return dist <= (plein ? buf.Length : pos) && (long)dist <= Total;
+                return dist <= (plein ? buf.Length : pos) && dist <= Total;
             }
 
             public void Copier(uint dist, int longueur)
@@ -744,7 +744,7 @@ namespace ZALMENO
                     Directory.CreateDirectory(Path.GetDirectoryName(c.Chemin));
                     courant = new FileStream(c.Chemin, FileMode.Create, FileAccess.Write, FileShare.None, 65536);
                     reste = c.Taille;
-                    crc = 0xFFFFFFFF;
+                    crc = Crc32.Debut;
                     if (reste > 0) return;
                     // un fichier vide de plus
                     Fermer();
@@ -907,7 +907,7 @@ namespace ZALMENO
                     code -= range;
                     // t is all ones when the subtraction went below zero (bit 0) and zero
                     // otherwise, so the bit is decoded without a branch.
-                    uint t = 0 - ((code) >> 31);
+                    uint t = 0 - (code >> 31);
                     code += range & t;
                     if (code == range) throw new InvalidDataException("Archive 7z abîmée (LZMA).");
                     r = (r << 1) + (t + 1);
@@ -1170,8 +1170,7 @@ namespace ZALMENO
 
             public uint UInt32()
             {
-                uint r = (uint)(Octet() | (Octet() << 8) | (Octet() << 16) | (Octet() << 24));
-                return r;
+                return (uint)(Octet() | (Octet() << 8) | (Octet() << 16) | (Octet() << 24));
             }
 
             public long Nombre()
