@@ -579,7 +579,7 @@ namespace ZALMENO
 
         private static void SupprimerRaccourcisVers(string dossier)
         {
-            string trailing = dossier.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string prefixe = dossier.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (string dir in new[] { Config.DossierBureau, Config.DossierMenu })
             {
                 if (!Directory.Exists(dir)) continue;
@@ -590,7 +590,7 @@ namespace ZALMENO
                         object shortcut = OuvrirRaccourci(lnk);
                         string cible = (string)shortcut.GetType().InvokeMember("TargetPath",
                             BindingFlags.GetProperty, null, shortcut, null);
-                        if (cible.StartsWith(trailing, StringComparison.OrdinalIgnoreCase))
+                        if (cible.StartsWith(prefixe, StringComparison.OrdinalIgnoreCase))
                             File.Delete(lnk);
                     }
                     catch { }
