@@ -138,7 +138,7 @@ namespace ZALMENO
             // arguments with spaces survive. The program name, the first entry of
             // GetCommandLineArgs, is skipped. For example, the arguments a and b c become "a" "b
             // c".
-            System.Diagnostics.Process.Start(lanceurActuel, string.Join(" ", System.Linq.Enumerable.Skip(Environment.GetCommandLineArgs(), 1).Select(a => "\"" + a + "\"")));
+            System.Diagnostics.Process.Start(lanceurActuel, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"")));
             // The form closes after the restart has been started, and true tells the Shown handler
             // to stop its remaining steps.
             Close();
@@ -149,7 +149,7 @@ namespace ZALMENO
         private async System.Threading.Tasks.Task<bool> ProposerMisesAJour(List<Paquet> paquets, string intro, bool ouvrirExtensions = true)
         {
             if (paquets.Count == 0) return true;
-            var noms = string.Join(", ", System.Linq.Enumerable.Select(paquets, p => p.NomAffiche));
+            var noms = string.Join(", ", paquets.Select(p => p.NomAffiche));
             // Declining counts as success, so callers go on, for example to launch the current
             // version.
             if (MessageBox.Show(this, intro + (Localizer.IsFrench ? " : " : ": ") + noms + Localizer.Translate(".\n\nLes installer maintenant ?", ".\n\nInstall them now?", ".\n\n¿Instalarlas ahora?"), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return true;
@@ -593,9 +593,9 @@ namespace ZALMENO
             try
             {
                 // The returned text is shown after the completion message.
-                string doublon = g.Desinstaller(new[] { p });
+                string bilan = g.Desinstaller(new[] { p });
                 Remplir();
-                Annoncer(Localizer.Translate("Désinstallation terminée.\n\n", "Uninstallation complete.\n\n", "Desinstalación terminada.\n\n") + doublon, MessageBoxIcon.Information);
+                Annoncer(Localizer.Translate("Désinstallation terminée.\n\n", "Uninstallation complete.\n\n", "Desinstalación terminada.\n\n") + bilan, MessageBoxIcon.Information);
             }
             catch (Exception e)
             {
